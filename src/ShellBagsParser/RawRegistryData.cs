@@ -178,7 +178,7 @@ namespace ShellBagsParser
                         // A failed parse is replaced by a ShellBagParseError holding the raw
                         // bytes, so the warning checks, timestamping and recursion below still run
                         // for this slot.
-                        bag = new ShellBagParseError(intVal, mru, val, bagPath.Substring(bagPath.IndexOf("Shell\\") + 6));
+                        bag = new ShellBagParseError(intVal, mru, val, bagPath.Substring(bagPath.IndexOf(@"\BagMRU", StringComparison.Ordinal) + 1));
                         var ea = new ErrorEventArgs
                         {
                             Message = "Error parsing shellbag",

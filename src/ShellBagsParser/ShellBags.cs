@@ -16,6 +16,7 @@ using Registry;
 using Serilog;
 using ServiceStack;
 using ShellBagsExplorer;
+using ErrorEventArgs = ShellBagsExplorer.ErrorEventArgs;
 
 namespace ShellBagsParser
 {
