@@ -77,7 +77,7 @@ namespace ShellBagsParser.Tests
             var drive = Item(shellBags, @"Desktop\My Computer\C:");
             Assert.Equal(3, drive.NodeSlot);
             Assert.Equal(new DateTimeOffset(2024, 3, 2, 11, 0, 0, TimeSpan.Zero), drive.LastWriteTime);
-            Assert.Equal(new[] { true }, All(shellBags.ShellBagItems).Where(i => i.HasExplored).Select(i => i == drive));
+            Assert.Equal(new[] { drive }, All(shellBags.ShellBagItems).Where(i => i.HasExplored));
             Assert.Equal(new DateTimeOffset(2024, 3, 4, 13, 0, 0, TimeSpan.Zero), Item(shellBags, Users).FirstInteracted);
             Assert.Null(Item(shellBags, ProgramFiles).FirstInteracted);
             Assert.Equal(11, shellBags.TotalShellBagsFound);
