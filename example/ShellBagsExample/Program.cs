@@ -17,8 +17,10 @@ if (args.Length == 0)
 
 Log.Logger = new LoggerConfiguration().WriteTo.Console().CreateLogger();
 
-ShellBags.Error += (_, e) => Console.Error.WriteLine($"{e.MsgType}: {e.Message} {e.Detail} (bag path {e.BagPath}, slot {e.Slot})");
-ShellBags.Info += (_, e) => Console.Error.WriteLine($"{e.MsgType}: {e.Message} {e.Detail} (bag path {e.BagPath}, slot {e.Slot})");
+EventHandler<ShellBagsExplorer.ErrorEventArgs> report = (_, e) =>
+    Console.Error.WriteLine($"{e.MsgType}: {e.Message} {e.Detail} (bag path {e.BagPath}, slot {e.Slot})");
+ShellBags.Error += report;
+ShellBags.Info += report;
 
 var shellBags = new ShellBags();
 shellBags.Initialize(args[0], args.Contains("--nl"), args.Contains("--live"));
