@@ -193,8 +193,6 @@ namespace ShellBagsParser
                         OnError(ea);
                     }
 
-                    var foo = bag.Value;
-
                     // The checks below report through Info with type Warning. The item is kept
                     // either way.
                     if (bag.Value.Contains("Unmapped GUID"))
