@@ -64,6 +64,7 @@ namespace ShellBagsParser.Tests
         [Fact]
         public void UsrClassHiveGivesTreePositionsTimesAndTotals()
         {
+            // A run before the one checked: its counts and first-visit times must not carry over.
             Parse("usrclass.dat");
             var shellBags = Parse("usrclass.dat");
 
